@@ -1,0 +1,12 @@
+using System.Runtime.InteropServices;
+[assembly: System.Reflection.AssemblyTitle("UpdaterAppDll")]
+[assembly: System.Reflection.AssemblyDescription("")]
+[assembly: System.Reflection.AssemblyConfiguration("")]
+[assembly: System.Reflection.AssemblyCompany("UpdaterAppDll")]
+[assembly: System.Reflection.AssemblyProduct("UpdaterAppDll")]
+[assembly: System.Reflection.AssemblyCopyright("Copyright © UpdaterAppDll 2021")]
+[assembly: System.Reflection.AssemblyTrademark("")]
+[assembly: System.Runtime.InteropServices.ComVisible(false)]
+[assembly: Guid("53747aa5-beae-4fc8-9763-71e6d2568203")]
+[assembly: System.Reflection.AssemblyVersion("2.0.0.1")]
+[assembly: System.Reflection.AssemblyFileVersion("2.0.0.1")]
