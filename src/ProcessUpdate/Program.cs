@@ -1,0 +1,10 @@
+namespace ProcessUpdate
+{
+    internal class Program
+    {
+        private static void Main(string[] args)
+        {
+            AppUpdater.ApplyUpdate(args);
+        }
+    }
+}
