@@ -97,9 +97,7 @@ namespace ProcessUpdate
                 Console.ForegroundColor = ConsoleColor.DarkYellow;
                 Console.WriteLine("запускаем клиент => " + ClientPrgGameName);
                 Thread.Sleep(3000);
-                // Relative name, so this resolves against the working directory, not
-                // directoryPath.
-                Process.Start($"{ClientPrgGameName}.exe");
+                Process.Start(Path.Combine(directoryPath, $"{ClientPrgGameName}.exe"));
             }
 
         }
