@@ -10,3 +10,4 @@ using System.Runtime.InteropServices;
 [assembly: Guid("53747aa5-beae-4fc8-9763-71e6d2568203")]
 [assembly: System.Reflection.AssemblyVersion("2.0.0.1")]
 [assembly: System.Reflection.AssemblyFileVersion("2.0.0.1")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ProcessUpdate.Tests")]
