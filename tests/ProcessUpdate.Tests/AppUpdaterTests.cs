@@ -14,6 +14,8 @@ namespace ProcessUpdate.Tests
     {
         private static readonly string Install = AppDomain.CurrentDomain.BaseDirectory;
         private static readonly string Upd = Path.Combine(Install, "upd");
+        // Files left by an earlier run stay in the folder, so each run writes content of its own.
+        private static readonly string Run = Guid.NewGuid().ToString();
 
         private static void WriteZip(string path, params string[] entryNames)
         {
@@ -25,7 +27,7 @@ namespace ProcessUpdate.Tests
                 {
                     using (StreamWriter writer = new StreamWriter(zip.CreateEntry(name).Open()))
                     {
-                        writer.Write("content of " + name);
+                        writer.Write(Run + name);
                     }
                 }
             }
@@ -37,13 +39,11 @@ namespace ProcessUpdate.Tests
             WriteZip(Path.Combine(Upd, "core.zip"), "core.txt");
             WriteZip(Path.Combine(Upd, "maps", "m.zip"), "m1.txt");
             File.WriteAllLines(Path.Combine(Upd, "updateRoute.txt"), new[] { "core.zip", "maps/m.zip" });
-            File.WriteAllText(Path.Combine(Upd, "UpdaterApp.exe"), "new updater");
+            File.WriteAllText(Path.Combine(Upd, "UpdaterApp.exe"), Run);
             File.WriteAllText(Path.Combine(Install, "UpdaterApp.exe"), "old updater");
             string client = Path.Combine(Install, "TestClient.exe");
             string started = Path.Combine(Install, "client-started.txt");
             File.Delete(started);
-            File.Delete(Path.Combine(Install, "core.txt"));
-            File.Delete(Path.Combine(Install, "maps", "m1.txt"));
             File.WriteAllText(client, "#!/bin/sh\ntouch \"$(dirname \"$0\")/client-started.txt\"\n");
             File.SetUnixFileMode(client, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
@@ -51,9 +51,9 @@ namespace ProcessUpdate.Tests
             Directory.SetCurrentDirectory(Path.GetTempPath());
             AppUpdater.ApplyUpdate(new[] { "TestClient" });
 
-            Assert.Equal("content of core.txt", File.ReadAllText(Path.Combine(Install, "core.txt")));
-            Assert.Equal("content of m1.txt", File.ReadAllText(Path.Combine(Install, "maps", "m1.txt")));
-            Assert.Equal("new updater", File.ReadAllText(Path.Combine(Install, "UpdaterApp.exe")));
+            Assert.Equal(Run + "core.txt", File.ReadAllText(Path.Combine(Install, "core.txt")));
+            Assert.Equal(Run + "m1.txt", File.ReadAllText(Path.Combine(Install, "maps", "m1.txt")));
+            Assert.Equal(Run, File.ReadAllText(Path.Combine(Install, "UpdaterApp.exe")));
             Assert.False(Directory.Exists(Upd));
             for (int i = 0; i < 50 && !File.Exists(started); i++)
             {
