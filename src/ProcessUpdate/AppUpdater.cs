@@ -72,8 +72,8 @@ namespace ProcessUpdate
                 }
             }
             // The running executable cannot replace itself in place, so the old copy is deleted
-            // first; File.Move throws if the target still exists.
-            if (File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpdaterApp.exe")))
+            // first, and only when a new one is there; File.Move throws if the target still exists.
+            if (File.Exists(updatePath) && File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpdaterApp.exe")))
             {
                 File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpdaterApp.exe"));
             }

@@ -69,7 +69,9 @@ namespace ProcessUpdate.Tests
             WriteZip(Path.Combine(Install, "x.zip"), "x.txt");
             WriteZip(Path.Combine(Upd, "evil.zip"), "../evil.txt", "good.txt");
             File.WriteAllLines(Path.Combine(Upd, "updateRoute.txt"), new[] { "../x.zip", "evil.zip" });
-            foreach (string leftover in new[] { Path.Combine(Install, "good.txt"), Path.Combine(Install, "evil.txt"), Path.Combine(outside, "evil.txt"), Path.Combine(outside, "x.txt") })
+            // This update ships no new UpdaterApp.exe, so the one in place must stay.
+            File.WriteAllText(Path.Combine(Install, "UpdaterApp.exe"), Run);
+            foreach (string leftover in new[] { Path.Combine(Upd, "UpdaterApp.exe"), Path.Combine(Install, "good.txt"), Path.Combine(Install, "evil.txt"), Path.Combine(outside, "evil.txt"), Path.Combine(outside, "x.txt") })
             {
                 File.Delete(leftover);
             }
@@ -80,6 +82,7 @@ namespace ProcessUpdate.Tests
             Assert.False(File.Exists(Path.Combine(Install, "evil.txt")));
             Assert.False(File.Exists(Path.Combine(outside, "evil.txt")));
             Assert.False(File.Exists(Path.Combine(outside, "x.txt")));
+            Assert.Equal(Run, File.ReadAllText(Path.Combine(Install, "UpdaterApp.exe")));
         }
 
         [Fact]
