@@ -20,17 +20,17 @@ namespace ProcessUpdate
                 Console.ReadKey();
                 return;
             }
-            string ClientPrgGameName = args[0];
+            string clientName = args[0];
             string directoryPath = AppDomain.CurrentDomain.BaseDirectory;
             // Gives the client time to exit after starting this helper, before the process check.
             Thread.Sleep(TimeSpan.FromSeconds(2));
-            while (Process.GetProcessesByName(ClientPrgGameName).Any())
+            while (Process.GetProcessesByName(clientName).Any())
             {
                 Console.Clear();
                 Console.ForegroundColor = ConsoleColor.DarkRed;
-                Console.WriteLine($"{ClientPrgGameName}.exe еще запущен");
+                Console.WriteLine($"{clientName}.exe еще запущен");
                 Console.ForegroundColor = ConsoleColor.DarkYellow;
-                Console.WriteLine($"ожидаем когда {ClientPrgGameName} закроется,что бы я мог обновиться");
+                Console.WriteLine($"ожидаем когда {clientName} закроется,что бы я мог обновиться");
                 Thread.Sleep(TimeSpan.FromSeconds(2));
             }
             Console.Clear();
@@ -38,8 +38,8 @@ namespace ProcessUpdate
             string updatePath = Path.Combine(directoryPath, "upd", "UpdaterApp.exe");
             if (File.Exists(Path.Combine(directoryPath, "upd", "updateRoute.txt")))
             {
-                string[] readFilePathVers = File.ReadAllLines(Path.Combine(directoryPath, "upd", "updateRoute.txt"), Encoding.UTF8);
-                foreach (var item in readFilePathVers)
+                string[] routeLines = File.ReadAllLines(Path.Combine(directoryPath, "upd", "updateRoute.txt"), Encoding.UTF8);
+                foreach (var item in routeLines)
                 {
                     // Each listed name must stay inside both "upd" and the install folder, so a
                     // line with ".." cannot read or write elsewhere; such lines are skipped
@@ -92,12 +92,12 @@ namespace ProcessUpdate
                 Directory.Delete(Path.Combine(directoryPath, "upd"), true);
             }
             Thread.Sleep(2000);
-            if (File.Exists($"{Path.Combine(directoryPath, $"{ClientPrgGameName}.exe")}"))
+            if (File.Exists($"{Path.Combine(directoryPath, $"{clientName}.exe")}"))
             {
                 Console.ForegroundColor = ConsoleColor.DarkYellow;
-                Console.WriteLine("запускаем клиент => " + ClientPrgGameName);
+                Console.WriteLine("запускаем клиент => " + clientName);
                 Thread.Sleep(3000);
-                Process.Start(Path.Combine(directoryPath, $"{ClientPrgGameName}.exe"));
+                Process.Start(Path.Combine(directoryPath, $"{clientName}.exe"));
             }
 
         }
