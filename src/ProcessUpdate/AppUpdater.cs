@@ -92,7 +92,7 @@ namespace ProcessUpdate
                 Directory.Delete(Path.Combine(directoryPath, "upd"), true);
             }
             Thread.Sleep(2000);
-            if (File.Exists($"{Path.Combine(directoryPath, $"{clientName}.exe")}"))
+            if (File.Exists(Path.Combine(directoryPath, $"{clientName}.exe")))
             {
                 Console.ForegroundColor = ConsoleColor.DarkYellow;
                 Console.WriteLine("запускаем клиент => " + clientName);
